@@ -36,6 +36,8 @@ namespace ForeverLauncher
     {
         public const string Repo = "lorrozo/TrinityCore";
         public const string Branch = "forever";
+        /// <summary>Root of the web API that CommitFeed and Updater ask; tests point it at a loopback server.</summary>
+        internal static string ApiRoot = "https://api.github.com";
         const int Count = 10;
         static readonly TimeSpan CacheTime = TimeSpan.FromMinutes(30);
 
@@ -62,7 +64,7 @@ namespace ForeverLauncher
             try
             {
                 // per_page limits the response to Count (10) commits.
-                string url = "https://api.github.com/repos/" + Repo + "/commits?sha=" + Branch + "&per_page=" + Count;
+                string url = ApiRoot + "/repos/" + Repo + "/commits?sha=" + Branch + "&per_page=" + Count;
                 string json;
                 using (var wc = new WebClient())
                 {

@@ -61,7 +61,7 @@ namespace ForeverLauncher
         static WebClient Client()
         {
             var wc = new WebClient();
-            wc.Headers[HttpRequestHeader.UserAgent] = "ForeverLauncher/" + CoreTypes.Ver;
+            wc.Headers[HttpRequestHeader.UserAgent] = "ForeverLauncher/" + App.Version;
             return wc;
         }
 
@@ -77,7 +77,7 @@ namespace ForeverLauncher
                 using (var wc = Client())
                 {
                     wc.Headers[HttpRequestHeader.Accept] = "application/vnd.github+json";
-                    json = wc.DownloadString("https://api.github.com/repos/" + Repo + "/releases/latest");
+                    json = wc.DownloadString(CommitFeed.ApiRoot + "/repos/" + Repo + "/releases/latest");
                 }
                 // The serializer turns JSON objects into Dictionary<string, object> and arrays
                 // into ArrayList, which is why assets is read as an ArrayList of dictionaries.
@@ -107,7 +107,7 @@ namespace ForeverLauncher
         /// A null release is never newer, and the version comparison itself is left to
         /// StatusClient.IsNewer.
         /// </summary>
-        public static bool IsNewer(LauncherRelease r) { return r != null && StatusClient.IsNewer(r.Version, CoreTypes.Ver); }
+        public static bool IsNewer(LauncherRelease r) { return r != null && StatusClient.IsNewer(r.Version, App.Version); }
 
         /// <summary>
         /// Checks a PKCS#1 v1.5 RSA signature over the SHA-256 hash of all the bytes against the
