@@ -443,9 +443,10 @@ namespace ForeverLauncher
         }
 
         /// <summary>
-        /// Static because it uses no window resources; its colours are set inline instead.
+        /// Static because it uses no window resources; its colours are set inline instead. The
+        /// console window uses it too.
         /// </summary>
-        private static TextBox Box()
+        internal static TextBox Box()
         {
             return new TextBox
             {
