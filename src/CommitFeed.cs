@@ -54,8 +54,9 @@ namespace ForeverLauncher
             if (cached != null && DateTime.UtcNow - fetched < CacheTime) return Task.FromResult(cached);
             // Concurrent callers reuse the running task, so only one request is ever in flight;
             // the finally block in FetchAsync clears it, so the next cache miss starts a new
-            // fetch.
-            if (pending == null) pending = FetchAsync();
+            // fetch. A fetch that fails fast can end before its task is stored here, so a
+            // finished task counts as none.
+            if (pending == null || pending.IsCompleted) pending = FetchAsync();
             return pending;
         }
 

@@ -20,7 +20,8 @@ namespace ForeverLauncher.Tests
             using (var server = new Loopback(path => path.StartsWith("/repos/" + CommitFeed.Repo + "/commits?sha=" + CommitFeed.Branch) ? reply : null))
             {
                 CommitFeed.ApiRoot = server.Root;
-                Assert.Null(CommitFeed.GetAsync().Result);
+                // A failure that ends before GetAsync stores its task must not stick.
+                for (int i = 0; i < 50; i++) Assert.Null(CommitFeed.GetAsync().Result);
 
                 reply = Json.Replace("__LONG__", new string('x', 400));
                 var list = CommitFeed.GetAsync().Result;

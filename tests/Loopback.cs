@@ -41,8 +41,6 @@ namespace ForeverLauncher.Tests
                 string body = Handler(ctx.Request.Url.PathAndQuery);
                 byte[] bytes = Encoding.UTF8.GetBytes(body ?? "error");
                 ctx.Response.StatusCode = body == null ? 500 : 200;
-                // A fresh connection a request, so no request meets one the server is closing.
-                ctx.Response.KeepAlive = false;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.Close();
             }
