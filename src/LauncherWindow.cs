@@ -21,10 +21,6 @@ namespace ForeverLauncher
 {
     internal sealed class LauncherWindow
     {
-        /// <summary>Status colours, the same as LocalServerView.Say uses.</summary>
-        private static readonly Color Green = Color.FromRgb(0x5C, 0xD6, 0x7A);
-        private static readonly Color Red = Color.FromRgb(0xE0, 0x5A, 0x4E);
-        private static readonly Color Amber = Color.FromRgb(0xF0, 0xB2, 0x3E);
         private static readonly string[] Locales =
             { "enUS", "enGB", "deDE", "esES", "esMX", "frFR", "itIT", "koKR", "ptBR", "ruRU", "zhCN", "zhTW" };
 
@@ -333,9 +329,9 @@ namespace ForeverLauncher
         private void Say(MsgKind kind, string message, string url = null)
         {
             status.Text = message;
-            status.Foreground = kind == MsgKind.Dim ? dim : new SolidColorBrush(kind == MsgKind.Error ? Red
-                : kind == MsgKind.Warn ? Amber
-                : kind == MsgKind.Good ? Green
+            status.Foreground = kind == MsgKind.Dim ? dim : new SolidColorBrush(kind == MsgKind.Error ? LocalServerView.Red
+                : kind == MsgKind.Warn ? LocalServerView.Amber
+                : kind == MsgKind.Good ? LocalServerView.Green
                 : Color.FromRgb(0xC4, 0xBB, 0xA5));
             // A link follows the text only when there is somewhere to go, such as a release page.
             if (url != null)

@@ -32,11 +32,12 @@ namespace ForeverLauncher
     {
         /// <summary>
         /// Status colours: green for running or done, red for stopped or errors, amber for warnings
-        /// and pending setup, grey for programs without configuration.
+        /// and pending setup, grey for programs without configuration. The launcher and console
+        /// windows use them too.
         /// </summary>
-        private static readonly Color Green = Color.FromRgb(0x5C, 0xD6, 0x7A);
-        private static readonly Color Red = Color.FromRgb(0xE0, 0x5A, 0x4E);
-        private static readonly Color Amber = Color.FromRgb(0xF0, 0xB2, 0x3E);
+        internal static readonly Color Green = Color.FromRgb(0x5C, 0xD6, 0x7A);
+        internal static readonly Color Red = Color.FromRgb(0xE0, 0x5A, 0x4E);
+        internal static readonly Color Amber = Color.FromRgb(0xF0, 0xB2, 0x3E);
         private static readonly Color Grey = Color.FromRgb(0x8A, 0x8A, 0x8A);
 
         private readonly Window window;
