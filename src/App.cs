@@ -60,7 +60,7 @@ namespace ForeverLauncher {
           Log(ex);
           // A render failure here is only logged and saved, with no message, and the process then
           // exits.
-          Settings.SaveSoftwareRendering();
+          Settings.SaveSoftwareRendering(true);
         }
       }
     }
@@ -94,7 +94,7 @@ namespace ForeverLauncher {
           // True means software rendering was already saved, so the generic crash text is shown;
           // otherwise the render-failure text is shown.
           bool first = Settings.LoadSoftwareRendering();
-          Settings.SaveSoftwareRendering();
+          Settings.SaveSoftwareRendering(true);
           MessageBox.Show(L.Get(first ? "app.crash" : "app.renderfail", CrashFile),
             Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         } else {

@@ -130,12 +130,15 @@ namespace ForeverLauncher
             return Portable && s.Length > 0 ? s.Replace(root, HereToken) : s;
         }
 
-        static Dictionary<string, object> ReadAll()
+        static Dictionary<string, object> ReadAll(bool forSave = false)
         {
             // A missing file, unreadable JSON or a top-level value that is not an object all yield
-            // an empty dictionary, so Load returns defaults and Save starts a fresh file.
+            // an empty dictionary, so Load returns defaults and Save starts a fresh file. A file
+            // that is there but can't be read (locked, say) does so only for Load: Save gets the
+            // error rather than rewrite the file with its one server.
             try { return new JavaScriptSerializer().DeserializeObject(File.ReadAllText(FilePath, Encoding.UTF8)) as Dictionary<string, object> ?? new Dictionary<string, object>(); }
-            catch { return new Dictionary<string, object>(); }
+            catch (Exception e) when (!forSave || e is FileNotFoundException || e is DirectoryNotFoundException || !(e is IOException || e is UnauthorizedAccessException))
+            { return new Dictionary<string, object>(); }
         }
 
         public static LocalConfig Load(string serverName)
@@ -195,7 +198,7 @@ namespace ForeverLauncher
         {
             // The other servers' entries are read first and written back untouched; only this
             // server's object is replaced, and the whole file is rewritten.
-            var all = ReadAll();
+            var all = ReadAll(true);
             // Portable paths are stored with {here} substituted for the launcher's directory
             // (Collapse) instead of the machine-specific prefix that produced them.
             all[serverName ?? ""] = new Dictionary<string, object>

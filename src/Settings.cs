@@ -124,16 +124,12 @@ namespace ForeverLauncher
             catch { return false; }
         }
 
-        /// <summary>
-        /// Takes no argument and always writes "1", so after any successful call
-        /// LoadSoftwareRendering returns true.
-        /// </summary>
-        public static void SaveSoftwareRendering()
+        public static void SaveSoftwareRendering(bool on)
         {
             try
             {
                 Directory.CreateDirectory(Dir);
-                File.WriteAllText(SoftwareRenderFile, "1");
+                File.WriteAllText(SoftwareRenderFile, on ? "1" : "0");
             }
             catch { /* remembering is best-effort */ }
         }

@@ -34,6 +34,11 @@ namespace ForeverLauncher.Tests
                 new object[] { back.Realms[1].Name, back.Realms[1].Config, back.Realms[1].Port, back.Realms[1].Enabled });
             Assert.True(back.Realms[0].Enabled);
             Assert.Equal("/other", LocalConfigStore.Load("Other").BinDir);
+
+            // A file that is there but can't be read for a moment is not rewritten with this server alone.
+            using (new FileStream(Path.Combine(Settings.Dir, "localservers.json"), FileMode.Open, FileAccess.Read, FileShare.Write))
+                Assert.ThrowsAny<IOException>(() => LocalConfigStore.Save("Mine", c));
+            Assert.Equal("/other", LocalConfigStore.Load("Other").BinDir);
         }
 
         [Fact]

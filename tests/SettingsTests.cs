@@ -34,6 +34,11 @@ namespace ForeverLauncher.Tests
             // Remove Fog is on only for "1".
             File.WriteAllText(Path.Combine(Settings.Dir, "nofog.txt"), "true");
             Assert.False(Settings.LoadRemoveFog());
+
+            Settings.SaveSoftwareRendering(true);
+            Assert.True(Settings.LoadSoftwareRendering());
+            Settings.SaveSoftwareRendering(false);
+            Assert.False(Settings.LoadSoftwareRendering());
         }
     }
 }
