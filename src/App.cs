@@ -9,7 +9,6 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace ForeverLauncher {

@@ -10,18 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Security.Principal;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 using System.Net;
-using System.IO.Compression;
 
 namespace ForeverLauncher
 {
