@@ -24,10 +24,10 @@ namespace ForeverLauncher {
     [STAThread]
     public static void Main() {
       string[] cmd = Environment.GetCommandLineArgs();
-      int ui = Array.IndexOf(cmd, "--updated");
+      int updatedAt = Array.IndexOf(cmd, Updater.UpdatedArg);
       // Index 0 is the executable path, so the flag only counts after it: "--updated 2.4.0" sets
       // UpdatedTo to "2.4.0", and a trailing "--updated" falls back to Version.
-      if (ui > 0) UpdatedTo = ui + 1 < cmd.Length ? cmd[ui + 1] : Version;
+      if (updatedAt > 0) UpdatedTo = updatedAt + 1 < cmd.Length ? cmd[updatedAt + 1] : Version;
 
       bool created;
       using (var mutex = new Mutex(true, "ForeverLauncher-single", out created)) {
@@ -92,9 +92,9 @@ namespace ForeverLauncher {
         if (IsRenderFailure(ex)) {
           // True means software rendering was already saved, so the generic crash text is shown;
           // otherwise the render-failure text is shown.
-          bool first = Settings.LoadSoftwareRendering();
+          bool alreadySaved = Settings.LoadSoftwareRendering();
           Settings.SaveSoftwareRendering(true);
-          MessageBox.Show(L.Get(first ? "app.crash" : "app.renderfail", CrashFile),
+          MessageBox.Show(L.Get(alreadySaved ? "app.crash" : "app.renderfail", CrashFile),
             Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         } else {
           MessageBox.Show(L.Get("app.crash", CrashFile), Title, MessageBoxButton.OK, MessageBoxImage.Error);

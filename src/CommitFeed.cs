@@ -72,7 +72,7 @@ namespace ForeverLauncher
                     wc.Encoding = Encoding.UTF8;
                     // A User-Agent header is sent because the GitHub API requires one on every
                     // request.
-                    wc.Headers[HttpRequestHeader.UserAgent] = "ForeverLauncher/2.3.10";
+                    wc.Headers[HttpRequestHeader.UserAgent] = "ForeverLauncher/" + App.Version;
                     wc.Headers[HttpRequestHeader.Accept] = "application/vnd.github+json";
                     json = await wc.DownloadStringTaskAsync(url);
                 }
@@ -129,18 +129,18 @@ namespace ForeverLauncher
             var lines = message.Replace("\r", "").Split('\n');
             title = lines[0].Trim();
 
-            var text2 = new StringBuilder();
+            var joined = new StringBuilder();
             for (int taken = 0, i = 1; i < lines.Length && taken < 4; i++)
             {
                 string line = lines[i].Trim();
                 if (line.Length == 0) continue;
-                if (text2.Length > 0) text2.Append('\n');
-                text2.Append(line);
+                if (joined.Length > 0) joined.Append('\n');
+                joined.Append(line);
                 taken++;
             }
             // Example: 400 characters of text become the first 317 plus "...", exactly 320 in all;
             // text of 320 characters or fewer is kept whole.
-            text = text2.Length > 320 ? text2.ToString(0, 317) + "..." : text2.ToString();
+            text = joined.Length > 320 ? joined.ToString(0, 317) + "..." : joined.ToString();
         }
     }
 }
