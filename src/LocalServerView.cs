@@ -161,8 +161,8 @@ namespace ForeverLauncher
             // A repack gets a card with its setup and new-account scripts.
             if (LocalConfigStore.RepackDir != null)
             {
-                Border chart = Card();
-                chart.Margin = new Thickness(0, 0, 0, 14);
+                Border repackCard = Card();
+                repackCard.Margin = new Thickness(0, 0, 0, 14);
                 DockPanel dock = new DockPanel();
 
                 StackPanel scripts = new StackPanel
@@ -201,9 +201,9 @@ namespace ForeverLauncher
                 text.Children.Add(setupState);
                 dock.Children.Add(text);
 
-                chart.Child = dock;
-                Grid.SetRow(chart, 2);
-                grid.Children.Add(chart);
+                repackCard.Child = dock;
+                Grid.SetRow(repackCard, 2);
+                grid.Children.Add(repackCard);
             }
 
             // The left column holds the folder and MySQL form and stretches. The right column is
@@ -212,7 +212,7 @@ namespace ForeverLauncher
             body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(400) });
 
-            Border controls = Card();
+            Border formCard = Card();
 
             StackPanel form = new StackPanel();
             // The program folder is shown as text rather than typed, so on this page it changes
@@ -264,25 +264,25 @@ namespace ForeverLauncher
             buttons.Children.Add(clear);
             form.Children.Add(buttons);
 
-            controls.Child = new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-            controls.VerticalAlignment = VerticalAlignment.Top;
-            body.Children.Add(controls);
+            formCard.Child = new ScrollViewer { Content = form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            formCard.VerticalAlignment = VerticalAlignment.Top;
+            body.Children.Add(formCard);
 
-            Border chartBox = Card();
-            Grid.SetColumn(chartBox, 1);
-            chartBox.Margin = new Thickness(18, 0, 0, 0);
-            chartBox.VerticalAlignment = VerticalAlignment.Top;
+            Border programsCard = Card();
+            Grid.SetColumn(programsCard, 1);
+            programsCard.Margin = new Thickness(18, 0, 0, 0);
+            programsCard.VerticalAlignment = VerticalAlignment.Top;
 
-            Grid chartGrid = new Grid();
-            chartGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            chartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            chartGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid programsGrid = new Grid();
+            programsGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            programsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            programsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
             StackPanel rows = new StackPanel();
             // One row per program in local.All; ProgramRow registers each row's dot and status
             // text for RefreshStates.
             foreach (ServerProgram prog in local.All) rows.Children.Add(ProgramRow(prog));
-            chartGrid.Children.Add(new ScrollViewer
+            programsGrid.Children.Add(new ScrollViewer
             {
                 Content = rows,
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto
@@ -298,7 +298,7 @@ namespace ForeverLauncher
             actionButtons.Add(stopAll);
             actions.Children.Add(stopAll);
             Grid.SetRow(actions, 1);
-            chartGrid.Children.Add(actions);
+            programsGrid.Children.Add(actions);
 
             // Shared status line for every message: progress text from Post and results from Say.
             message = new TextBlock
@@ -309,10 +309,10 @@ namespace ForeverLauncher
                 Foreground = (Brush)window.FindResource("Dim")
             };
             Grid.SetRow(message, 2);
-            chartGrid.Children.Add(message);
+            programsGrid.Children.Add(message);
 
-            chartBox.Child = chartGrid;
-            body.Children.Add(chartBox);
+            programsCard.Child = programsGrid;
+            body.Children.Add(programsCard);
 
             Grid.SetRow(body, 3);
             grid.Children.Add(body);

@@ -28,7 +28,7 @@ namespace ForeverLauncher
             }
         }
 
-        static string FilePath { get { return Path.Combine(Dir, "gamedir.txt"); } }
+        static string GameDirFile { get { return Path.Combine(Dir, "gamedir.txt"); } }
         static string ServerFile { get { return Path.Combine(Dir, "server.txt"); } }
 
         /// <summary>The last-picked server name, or null if none has been picked yet.</summary>
@@ -54,7 +54,7 @@ namespace ForeverLauncher
         {
             try
             {
-                string dir = File.ReadAllText(FilePath).Trim();
+                string dir = File.ReadAllText(GameDirFile).Trim();
                 // A saved folder is returned only while WowB.exe is still inside it, so a moved or
                 // deleted install reads as null and the caller has to locate the game again.
                 return File.Exists(Path.Combine(dir, "WowB.exe")) ? dir : null;
@@ -66,9 +66,9 @@ namespace ForeverLauncher
         {
             try
             {
-                // FilePath's parent is Dir, so this creates the same folder as the other savers.
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, dir);
+                // GameDirFile's parent is Dir, so this creates the same folder as the other savers.
+                Directory.CreateDirectory(Path.GetDirectoryName(GameDirFile));
+                File.WriteAllText(GameDirFile, dir);
             }
             catch { /* remembering is best-effort */ }
         }
