@@ -219,7 +219,8 @@ namespace ForeverLauncher
             form.Children.Add(fog);
 
             // Read once at start (App), so a change shows at the next start.
-            CheckBox software = new CheckBox { Content = L.Get("launcher.softwarerender"), IsChecked = Settings.LoadSoftwareRendering(), Foreground = text, Margin = new Thickness(0, 6, 0, 0) };
+            CheckBox software = new CheckBox { Content = L.Get("launcher.softwarerender"), IsChecked = Settings.LoadSoftwareRendering(),
+                Foreground = text, Margin = new Thickness(0, 6, 0, 0) };
             software.Click += delegate { Settings.SaveSoftwareRendering(software.IsChecked == true); };
             form.Children.Add(software);
 
